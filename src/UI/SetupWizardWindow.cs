@@ -15,7 +15,7 @@ public sealed class SetupWizardWindow : StandaloneDialog
     // Standard Peltevex workspace — preselected when setup finds it.
     private const string DefaultWorkspaceName = "Peltevex-2025";
 
-    private static readonly string[] Positions =
+    internal static readonly string[] Positions =
     {
         "Above tray", "Top-left", "Top-right", "Bottom-left", "Bottom-right"
     };
@@ -253,7 +253,7 @@ public sealed class SetupWizardWindow : StandaloneDialog
         _status.Foreground = new SolidColorBrush(color);
     }
 
-    private static TextBlock Section(string text) => new()
+    internal static TextBlock Section(string text) => new()
     {
         Text = text,
         FontWeight = FontWeight.Bold,
@@ -273,7 +273,7 @@ public sealed class SetupWizardWindow : StandaloneDialog
     }
 
     // "Label ........ control" row: label wraps in a fixed column, control fills the rest.
-    private static Control LabeledRow(string label, Control control)
+    internal static Control LabeledRow(string label, Control control)
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("210,*") };
         var text = new TextBlock
