@@ -34,6 +34,7 @@ public sealed class MiniTimerWindow : Window
         Width = 280;
         SizeToContent = SizeToContent.Height;
         Background = new SolidColorBrush(Color.Parse("#202024"));
+        RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
 
         _run.Click += (_, _) => RunClicked?.Invoke(this, EventArgs.Empty);
         _pause.Click += (_, _) => PauseClicked?.Invoke(this, EventArgs.Empty);
@@ -50,7 +51,8 @@ public sealed class MiniTimerWindow : Window
         bottom.Children.Add(_today);
         Content = new StackPanel { Margin = new Thickness(10, 8), Spacing = 2, Children = { _state, _description, bottom } };
 
-        Opened += (_, _) => Place();
+        // The size is known only after layout, and changes with the content.
+        SizeChanged += (_, _) => Place();
         UpdateState(TimerState.Idle, "", TimeSpan.Zero);
     }
 

@@ -33,8 +33,8 @@ public sealed class SettingsWindow : StandaloneDialog
     private readonly CheckBox _autoUpdate = new() { Content = "Check for updates at start" };
     private readonly TextBlock _updateStatus = new() { Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap };
     private readonly CheckBox _adoEnabled = new() { Content = "Show Azure DevOps work items in New Timer" };
-    private readonly TextBox _adoOrg = new() { Watermark = AzureDevOpsConfig.DefaultOrgUrl };
-    private readonly TextBox _adoProject = new() { Watermark = "Needed for \"Current sprint\"" };
+    private readonly TextBox _adoOrg = new() { PlaceholderText = AzureDevOpsConfig.DefaultOrgUrl };
+    private readonly TextBox _adoProject = new() { PlaceholderText = "Needed for \"Current sprint\"" };
     private readonly TextBlock _adoStatus = new() { Foreground = Brushes.Gray };
 
     public bool RerunSetupRequested { get; private set; }
@@ -131,12 +131,12 @@ public sealed class SettingsWindow : StandaloneDialog
     }
 
     private static NumericUpDown Minutes() =>
-        new() { Minimum = 0, Maximum = 240, FormatString = "0", Watermark = "0 = off", MinWidth = 100 };
+        new() { Minimum = 0, Maximum = 240, FormatString = "0", PlaceholderText = "0 = off", MinWidth = 100 };
 
     private void AddPresetRow(string title, int minutes)
     {
         var row = new DockPanel();
-        var titleBox = new TextBox { Text = title, Watermark = "Title, e.g. Standup" };
+        var titleBox = new TextBox { Text = title, PlaceholderText = "Title, e.g. Standup" };
         var minutesBox = new NumericUpDown { Minimum = 0, Maximum = 600, Value = minutes, FormatString = "0", Width = 120, Margin = new Thickness(6, 0) };
         var remove = new Button { Content = "Remove" };
         remove.Click += (_, _) => _presets.Children.Remove(row);
