@@ -58,7 +58,22 @@ public sealed class AzureDevOpsTests(StubFixture stub)
         var auth = PlatformServices.CreateAzureDevOpsAuth(config, vault);
         Assert.Equal("stub-ado-token-alex", await auth.GetAccessTokenAsync(false));
 
+        // Sign-out clears the vault entry; the auth already made must see it too.
         vault.Clear(MsalAzureDevOpsAuth.TokenCacheName);
-        Assert.Null(await PlatformServices.CreateAzureDevOpsAuth(config, vault).GetAccessTokenAsync(false));
+        Assert.Null(await auth.GetAccessTokenAsync(false));
+    }
+
+    [Fact]
+    public void FilterChoicesSurviveARestart()
+    {
+        var config = AzureDevOpsConfig.Load();
+        config.Types = ["Bug"];
+        config.CurrentSprintOnly = false;
+        config.Save();
+
+        var loaded = AzureDevOpsConfig.Load();
+        Assert.Equal(["Bug"], loaded.Types);
+        Assert.Equal(4, loaded.ExcludeStates.Count);
+        Assert.False(loaded.CurrentSprintOnly);
     }
 }

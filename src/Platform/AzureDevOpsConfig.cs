@@ -32,7 +32,8 @@ public sealed class AzureDevOpsConfig
         try
         {
             config = File.Exists(FilePath)
-                ? JsonConvert.DeserializeObject<AzureDevOpsConfig>(File.ReadAllText(FilePath)) ?? new AzureDevOpsConfig()
+                ? JsonConvert.DeserializeObject<AzureDevOpsConfig>(File.ReadAllText(FilePath),
+                    new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace }) ?? new AzureDevOpsConfig()
                 : new AzureDevOpsConfig();
         }
         catch

@@ -24,8 +24,9 @@ public sealed class MsalAzureDevOpsAuth : IAzureDevOpsAuth
             .Build();
         _app.UserTokenCache.SetBeforeAccess(args =>
         {
+            // Always from the vault, so a sign-out (cleared entry) takes effect at once.
             var cache = vault.Load(TokenCacheName);
-            args.TokenCache.DeserializeMsalV3(cache is null ? null : Encoding.UTF8.GetBytes(cache));
+            args.TokenCache.DeserializeMsalV3(cache is null ? null : Encoding.UTF8.GetBytes(cache), shouldClearExistingCache: true);
         });
         _app.UserTokenCache.SetAfterAccess(args =>
         {
