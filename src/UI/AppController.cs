@@ -446,6 +446,7 @@ public sealed class AppController : IDisposable
         var wizard = new SetupWizardWindow(_settings);
         if (!await wizard.ShowDialogAsync())
         {
+            _hotkeys.Register(_settings);
             return;
         }
 

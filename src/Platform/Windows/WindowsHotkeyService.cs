@@ -34,6 +34,8 @@ internal sealed class WindowsHotkeyService : IHotkeyService
     [DllImport("user32.dll")]
     private static extern int GetMessage(out Msg msg, nint hWnd, uint min, uint max);
     [DllImport("user32.dll")]
+    private static extern bool PeekMessage(out Msg msg, nint hWnd, uint min, uint max, uint remove);
+    [DllImport("user32.dll")]
     private static extern bool PostThreadMessage(uint threadId, uint msg, nuint wParam, nint lParam);
     [DllImport("kernel32.dll")]
     private static extern uint GetCurrentThreadId();
@@ -67,6 +69,7 @@ internal sealed class WindowsHotkeyService : IHotkeyService
         TaskCompletionSource<List<string>> registered)
     {
         _threadId = GetCurrentThreadId();
+        PeekMessage(out _, 0, 0, 0, 0); // creates the thread's queue, so UnregisterAll's WM_QUIT can't be lost
         var unavailable = new List<string>();
         var ids = new Dictionary<int, HotkeyAction>();
         foreach (var (action, text, gesture) in hotkeys)
