@@ -29,7 +29,6 @@ internal static class HotkeyGestures
     {
         >= Key.A and <= Key.Z => ((char)('A' + (key - Key.A)), null),
         >= Key.D0 and <= Key.D9 => ((char)('0' + (key - Key.D0)), null),
-        >= Key.NumPad0 and <= Key.NumPad9 => ((char)('0' + (key - Key.NumPad0)), null),
         >= Key.F1 and <= Key.F24 => (null, key - Key.F1 + 1),
         _ => (null, null),
     };
