@@ -170,7 +170,7 @@ public sealed class SettingsWindow : StandaloneDialog
         try
         {
             var update = await _updates.CheckAsync();
-            if (update is null)
+            if (update is null || update.IsDowngrade)
             {
                 _updateStatus.Text = _updates.IsInstalled
                     ? $"No update available (you have version {_updates.CurrentVersion})."

@@ -1,4 +1,5 @@
 using Velopack;
+using Velopack.Logging;
 using Velopack.Sources;
 
 namespace ClockifyTimer.UI;
@@ -50,7 +51,7 @@ public sealed class UpdateService
         {
             var os = OperatingSystem.IsWindows() ? "win"
                    : OperatingSystem.IsMacOS() ? "osx" : "linux";
-            var feed = await _source.GetReleaseFeed(null!, _mgr.AppId, os);
+            var feed = await _source.GetReleaseFeed(NullVelopackLogger.Instance, _mgr.AppId, os);
             return feed.Assets.Where(a => a.Type == VelopackAssetType.Full)
                        .OrderByDescending(a => a.Version).ToList();
         }
