@@ -32,26 +32,35 @@ public sealed class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    // A tray app: it runs until AppController's Exit, or until first-run setup is cancelled.
+    // A tray app: it runs until AppController's Exit, until first-run setup is cancelled, or until the start fails.
     private async Task StartAsync(IClassicDesktopStyleApplicationLifetime desktop)
     {
-        var db = new AppDatabase();
-        var settings = db.LoadSettings();
-        var vault = PlatformServices.CreateSecretVault(db);
-        var apiKey = vault.Load("apiKey");
-        if (string.IsNullOrEmpty(apiKey) || !settings.SetupComplete)
+        try
         {
-            var wizard = new SetupWizardWindow(settings);
-            if (!await wizard.ShowDialogAsync())
+            var db = new AppDatabase();
+            var settings = db.LoadSettings();
+            var vault = PlatformServices.CreateSecretVault(db);
+            var apiKey = vault.Load("apiKey");
+            if (string.IsNullOrEmpty(apiKey) || !settings.SetupComplete)
             {
-                db.Dispose();
-                desktop.Shutdown();
-                return;
+                var wizard = new SetupWizardWindow(settings);
+                if (!await wizard.ShowDialogAsync())
+                {
+                    db.Dispose();
+                    desktop.Shutdown();
+                    return;
+                }
+                apiKey = wizard.ApiKey;
+                vault.Save("apiKey", apiKey);
+                db.SaveSettings(settings);
             }
-            apiKey = wizard.ApiKey;
-            vault.Save("apiKey", apiKey);
-            db.SaveSettings(settings);
+            _controller = new AppController(db, settings, new ClockifyClient(apiKey), vault);
         }
-        _controller = new AppController(db, settings, new ClockifyClient(apiKey), vault);
+        catch (Exception ex)
+        {
+            // A tray app that failed here would run on with nothing to show and no way to exit.
+            await MessageBoxWindow.Show(null, "Clockify Timer", "Clockify Timer could not start: " + ex.Message, MessageButtons.Ok);
+            desktop.Shutdown(1);
+        }
     }
 }

@@ -1,14 +1,18 @@
+using System.Collections.ObjectModel;
+using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using ClockifyTimer.Api;
 using ClockifyTimer.Data;
 using ClockifyTimer.Services;
 using ClockifyTimer.UI;
 using static ClockifyTimer.Tests.StubFixture;
+using static ClockifyTimer.Tests.SettingsWindowTests;
 
 namespace ClockifyTimer.Tests;
 
 /// <summary>The timer jobs, through the app's own classes against the Clockify stand-in.</summary>
 [Collection("stub")]
-public sealed class ClockifyJobsTests
+public sealed class ClockifyJobsTests(StubFixture stub)
 {
     private static AppSettings Settings() => new()
     {
@@ -36,6 +40,32 @@ public sealed class ClockifyJobsTests
         var projects = await client.GetProjectsAsync(Workspace);
         Assert.Contains(projects, p => p.ToString() == "Bridge");
     }
+
+    // Waits for the UI to get where a step has sent it, a few seconds at most.
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 250 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public Task SetupSavesNoProjectOfTheWorkspaceLeft() => stub.OnUi(async () =>
+    {
+        var wizard = new SetupWizardWindow(new AppSettings());
+        var closed = wizard.ShowDialogAsync();
+        Find<TextBox>(wizard, t => t.PasswordChar == '*').Text = AlexKey;
+        Click(wizard, "Validate");
+        var combos = wizard.GetLogicalDescendants().OfType<ComboBox>().ToList();
+        await Until(() => combos[1].SelectedItem is not null);
+
+        combos[0].SelectedIndex = 1; // Sandbox, whose projects are still loading
+        Click(wizard, "Save");
+        Assert.False(wizard.Settings.SetupComplete);
+        await Until(() => combos[1].SelectedItem is not null);
+        Click(wizard, "Save");
+        Assert.True(await closed);
+        Assert.Equal(("ws-sandbox", "Training"), (wizard.Settings.WorkspaceId, wizard.Settings.DefaultProjectName));
+    });
 
     [Fact]
     public async Task PauseResumeStopAndRecoverFollowTheStandIn()
@@ -117,6 +147,39 @@ public sealed class ClockifyJobsTests
         await client.DeleteEntryAsync(Workspace, entry.Id);
         var gone = await Assert.ThrowsAsync<HttpRequestException>(() => client.DeleteEntryAsync(Workspace, entry.Id));
         Assert.Contains("not found", gone.Message);
+    }
+
+    [Fact]
+    public Task BulkEditKeepsUnsavedRowsWhenSaveFails() => stub.OnUi(async () =>
+    {
+        using var client = new ClockifyClient(AlexKey);
+        using var db = new AppDatabase();
+        var window = new BulkEditWindow(client, db, Settings(), await client.GetProjectsAsync(Workspace));
+        window.Show();
+        await Until(() => window.Cursor == Avalonia.Input.Cursor.Default); // the first load
+        Click(window, "Add manual…");
+        var rows = (ObservableCollection<BulkEditWindow.EntryRow>)Find<DataGrid>(window, _ => true).ItemsSource!;
+        var manual = rows[0];
+        manual.EndText = "ten";
+
+        Click(window, "Save changes");
+        await Until(() => window.OwnedWindows.Any());
+        Click(window.OwnedWindows.OfType<MessageBoxWindow>().Single(), "Ok");
+        await Task.Delay(500);
+        Assert.Contains(manual, rows);
+        window.Close();
+    });
+
+    [Fact]
+    public void BulkEditRowKeepsAnEntryThatRunsPastMidnight()
+    {
+        var start = new DateTime(2026, 12, 10, 22, 30, 0, DateTimeKind.Local).ToUniversalTime();
+        var entry = new Api.Models.TimeEntry { TimeInterval = new() { Start = start, End = start.AddHours(3) } };
+        var row = BulkEditWindow.EntryRow.From(entry, null);
+        row.Description = "Overnight deploy";
+        Assert.True(row.TryParse(out var startUtc, out var endUtc, out _));
+        Assert.Equal((start, start.AddHours(3)), (startUtc, endUtc!.Value));
+        Assert.Equal("3h 00m", row.DurationText);
     }
 
     [Theory]

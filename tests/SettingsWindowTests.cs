@@ -20,14 +20,14 @@ public sealed class SettingsWindowTests(StubFixture stub)
         public void Clear(string name) => Secrets.Remove(name);
     }
 
-    private static T Find<T>(Window w, Func<T, bool> match) where T : Control =>
+    internal static T Find<T>(Window w, Func<T, bool> match) where T : Control =>
         w.GetLogicalDescendants().OfType<T>().First(match);
 
-    private static void Click(Window w, string content) =>
+    internal static void Click(Window w, string content) =>
         Find<Button>(w, b => (b.Content as string) == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [Fact]
-    public Task SaveWritesPresetsHotkeysAndAzureDevOps() => stub.Ui.Dispatch(async () =>
+    public Task SaveWritesPresetsHotkeysAndAzureDevOps() => stub.OnUi(async () =>
     {
         var settings = new AppSettings();
         var ado = AzureDevOpsConfig.Load();
@@ -49,10 +49,10 @@ public sealed class SettingsWindowTests(StubFixture stub)
         Assert.Equal("Ctrl+Shift+K", settings.HotkeyNew.Gesture);
         Assert.Equal("http://127.0.0.1:5099/Peltevex", AzureDevOpsConfig.Load().OrgUrl);
         Assert.Empty(vault.Secrets);
-    }, CancellationToken.None);
+    });
 
     [Fact]
-    public Task CancelChangesNothingAndRerunSetupIsReported() => stub.Ui.Dispatch(async () =>
+    public Task CancelChangesNothingAndRerunSetupIsReported() => stub.OnUi(async () =>
     {
         var settings = new AppSettings { ToastIntervalMinutes = 30 };
         var window = new SettingsWindow(settings, AzureDevOpsConfig.Load(), new MemoryVault(), new UpdateService());
@@ -69,5 +69,5 @@ public sealed class SettingsWindowTests(StubFixture stub)
         Click(again, "Re-run setup…");
         Assert.True(await rerun);
         Assert.True(again.RerunSetupRequested);
-    }, CancellationToken.None);
+    });
 }

@@ -1,6 +1,7 @@
 using Avalonia.Headless;
 using ClockifyTimer.Stubs;
 using Microsoft.AspNetCore.Builder;
+using Velopack;
 
 namespace ClockifyTimer.Tests;
 
@@ -19,8 +20,13 @@ public sealed class StubFixture : IAsyncLifetime
     public string BaseUrl { get; private set; } = "";
     public HeadlessUnitTestSession Ui { get; } = HeadlessUnitTestSession.StartNew(typeof(App));
 
+    // Runs a test on the UI thread to its end: Ui.Dispatch takes an async lambda without a result
+    // as a Func<Task> and would return at its first await, dropping what fails after it.
+    public Task OnUi(Func<Task> test) => Ui.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
+
     public async Task InitializeAsync()
     {
+        VelopackApp.Build().Run(); // as Program.Main does; UpdateService needs it
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("clockifytimer-tests").FullName);
         _stub = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
         await _stub.StartAsync();

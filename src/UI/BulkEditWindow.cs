@@ -227,6 +227,7 @@ public sealed class BulkEditWindow : Window
                 catch (Exception ex)
                 {
                     errors.Add($"Delete {row.Description}: {ex.Message}");
+                    _rows.Add(row); // still on the server, and no reload follows a failure
                 }
             }
             _deleted.Clear();
@@ -269,7 +270,8 @@ public sealed class BulkEditWindow : Window
             errors.Count == 0 ? "All changes saved." : "Some changes failed:\n\n" + string.Join("\n", errors),
             MessageButtons.Ok);
 
-        await LoadAsync();
+        // After a failure, reloading would drop the rows still to be fixed.
+        if (errors.Count == 0) await LoadAsync();
     }
 
     private string? ProjectName(string? projectId)
@@ -293,6 +295,7 @@ public sealed class BulkEditWindow : Window
         private string _description = "";
         private string? _projectName;
         private bool _billable;
+        private int _endDays;   // days from the start's day to the end's, for entries that run past midnight
 
         public string Day { get => _day; set => SetTimed(ref _day, value); }
         public string StartText { get => _start; set => SetTimed(ref _start, value); }
@@ -338,6 +341,7 @@ public sealed class BulkEditWindow : Window
                 _day = DateOnly.FromDateTime(start).ToString("yyyy-MM-dd"),
                 _start = start.ToString("HH:mm"),
                 _end = e.End?.ToLocalTime().ToString("HH:mm") ?? "",
+                _endDays = ((e.End?.ToLocalTime() ?? start).Date - start.Date).Days,
                 _description = e.Description,
                 _projectName = projectName,
                 _billable = e.Billable,
@@ -360,7 +364,7 @@ public sealed class BulkEditWindow : Window
             if (!string.IsNullOrWhiteSpace(_end))
             {
                 if (!TimeOnly.TryParse(_end, out var e)) { error = "bad end time"; return false; }
-                var endLocal = d.ToDateTime(e);
+                var endLocal = d.AddDays(_endDays).ToDateTime(e);
                 if (endLocal <= startLocal) { error = "end must be after start"; return false; }
                 endUtc = endLocal.ToUniversalTime();
             }

@@ -192,12 +192,15 @@ public sealed class SetupWizardWindow : StandaloneDialog
 
     async Task LoadProjectsAsync()
     {
+        _project.ItemsSource = null; // until the new workspace's projects arrive, Save has none to pair with it
         if (_workspace.SelectedIndex < 0 || ApiKey.Length == 0) return;
         var ws = _workspaces[_workspace.SelectedIndex];
         try
         {
             using var client = new ClockifyClient(ApiKey);
             _projects = await client.GetProjectsAsync(ws.Id);
+            // An older load that finishes last must not show another workspace's projects.
+            if (_workspace.SelectedIndex < 0 || _workspaces[_workspace.SelectedIndex] != ws) return;
             _project.ItemsSource = _projects;
             _project.IsEnabled = _projects.Count > 0;
             if (_projects.Count > 0)
