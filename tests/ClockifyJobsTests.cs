@@ -6,7 +6,6 @@ using ClockifyTimer.Data;
 using ClockifyTimer.Services;
 using ClockifyTimer.UI;
 using static ClockifyTimer.Tests.StubFixture;
-using static ClockifyTimer.Tests.SettingsWindowTests;
 
 namespace ClockifyTimer.Tests;
 
@@ -39,13 +38,6 @@ public sealed class ClockifyJobsTests(StubFixture stub)
         Assert.Contains(workspaces, w => w.Name == "Peltevex-2025");
         var projects = await client.GetProjectsAsync(Workspace);
         Assert.Contains(projects, p => p.ToString() == "Bridge");
-    }
-
-    // Waits for the UI to get where a step has sent it, a few seconds at most.
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 250 && !done(); i++) await Task.Delay(20);
-        Assert.True(done());
     }
 
     [Fact]

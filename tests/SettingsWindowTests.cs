@@ -1,10 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
 using ClockifyTimer.Data;
 using ClockifyTimer.Platform;
 using ClockifyTimer.UI;
+using static ClockifyTimer.Tests.StubFixture;
 
 namespace ClockifyTimer.Tests;
 
@@ -19,12 +18,6 @@ public sealed class SettingsWindowTests(StubFixture stub)
         public string? Load(string name) => Secrets.GetValueOrDefault(name);
         public void Clear(string name) => Secrets.Remove(name);
     }
-
-    internal static T Find<T>(Window w, Func<T, bool> match) where T : Control =>
-        w.GetLogicalDescendants().OfType<T>().First(match);
-
-    internal static void Click(Window w, string content) =>
-        Find<Button>(w, b => (b.Content as string) == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [Fact]
     public Task SaveWritesPresetsHotkeysAndAzureDevOps() => stub.OnUi(async () =>

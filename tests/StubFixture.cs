@@ -1,4 +1,7 @@
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using ClockifyTimer.Stubs;
 using Microsoft.AspNetCore.Builder;
 using Velopack;
@@ -23,6 +26,19 @@ public sealed class StubFixture : IAsyncLifetime
     // Runs a test on the UI thread to its end: Ui.Dispatch takes an async lambda without a result
     // as a Func<Task> and would return at its first await, dropping what fails after it.
     public Task OnUi(Func<Task> test) => Ui.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
+
+    internal static T Find<T>(Window w, Func<T, bool> match) where T : Control =>
+        w.GetLogicalDescendants().OfType<T>().First(match);
+
+    internal static void Click(Window w, string content) =>
+        Find<Button>(w, b => (b.Content as string) == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    // Waits for the UI to get where a step has sent it, a few seconds at most.
+    internal static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 250 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
+    }
 
     public async Task InitializeAsync()
     {
