@@ -84,7 +84,7 @@ public sealed class BulkEditWindow : Window
         bar.Children.Add(save);
 
         var dock = new DockPanel();
-        DockPanel.SetDock(bar, Avalonia.Controls.Dock.Top);
+        DockPanel.SetDock(bar, Dock.Top);
         dock.Children.Add(bar);
         dock.Children.Add(_grid);
         Content = dock;

@@ -23,7 +23,7 @@ public sealed class NewTimerWindow : StandaloneDialog
     private readonly TextBox _description = new() { Width = 420, AcceptsReturn = true, Height = 64, TextWrapping = TextWrapping.Wrap };
     private readonly ComboBox _project = new() { Width = 420 };
     private readonly CheckBox _billable = new() { Content = "Billable" };
-    private readonly DispatcherTimer _clipboardWatch = new() { Interval = System.TimeSpan.FromMilliseconds(600) };
+    private readonly DispatcherTimer _clipboardWatch = new() { Interval = TimeSpan.FromMilliseconds(600) };
     private readonly IReadOnlyList<Project> _projects;
     private readonly AdoPickerContext? _ado;
     private readonly ComboBox _adoItems = new() { Width = 380, PlaceholderText = "Select a work item…" };
@@ -44,12 +44,12 @@ public sealed class NewTimerWindow : StandaloneDialog
         Title = "New Timer";
         CanResize = false;
         Width = 460;
-        SizeToContent = Avalonia.Controls.SizeToContent.Height;
+        SizeToContent = SizeToContent.Height;
 
         _project.ItemsSource = projects;
         if (projects.Count > 0)
         {
-            var idx = new System.Collections.Generic.List<Project>(projects).FindIndex(p => p.Id == defaultProjectId);
+            var idx = new List<Project>(projects).FindIndex(p => p.Id == defaultProjectId);
             _project.SelectedIndex = idx >= 0 ? idx : 0;
         }
 
@@ -76,7 +76,7 @@ public sealed class NewTimerWindow : StandaloneDialog
         panel.Children.Add(_billable);
         panel.Children.Add(new StackPanel
         {
-            Orientation = Avalonia.Layout.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             Spacing = 8,
             Margin = new Avalonia.Thickness(0, 10, 0, 0),
             Children = { start, cancel }
@@ -151,7 +151,7 @@ public sealed class NewTimerWindow : StandaloneDialog
         return panel;
     }
 
-    private async System.Threading.Tasks.Task InitAdoAsync()
+    private async Task InitAdoAsync()
     {
         _adoStatus.Text = "Checking Azure DevOps sign-in…";
         var token = await _ado!.Auth.GetAccessTokenAsync(interactive: false);
@@ -159,7 +159,7 @@ public sealed class NewTimerWindow : StandaloneDialog
         else { SetAdoSignedIn(false); _adoStatus.Text = "Sign in to load your assigned work items."; }
     }
 
-    private async System.Threading.Tasks.Task SignInAdoAsync()
+    private async Task SignInAdoAsync()
     {
         _adoStatus.Text = "Opening sign-in…";
         try
@@ -169,18 +169,18 @@ public sealed class NewTimerWindow : StandaloneDialog
             SetAdoSignedIn(true);
             await LoadAdoItemsAsync();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _adoStatus.Text = "Sign-in failed.";
             await MessageBoxWindow.Show(this, "Azure DevOps sign-in failed", AuthErrors.Describe(ex), MessageButtons.Ok);
         }
     }
 
-    private async System.Threading.Tasks.Task OnFilterChangedAsync()
+    private async Task OnFilterChangedAsync()
     {
         // Reflect the checkboxes into the settings (just the two relevant fields) and persist.
         var cfg = _ado!.Config;
-        var types = new System.Collections.Generic.List<string>();
+        var types = new List<string>();
         if (_filterUserStory.IsChecked == true) types.Add("User Story");
         if (_filterBug.IsChecked == true) types.Add("Bug");
         cfg.Types = types;
@@ -189,7 +189,7 @@ public sealed class NewTimerWindow : StandaloneDialog
         if (_adoItems.IsVisible) await LoadAdoItemsAsync();
     }
 
-    private async System.Threading.Tasks.Task LoadAdoItemsAsync()
+    private async Task LoadAdoItemsAsync()
     {
         _adoStatus.Text = "Loading work items…";
         try
@@ -209,7 +209,7 @@ public sealed class NewTimerWindow : StandaloneDialog
                 ? "No matching work items assigned to you."
                 : $"{items.Count} work item(s) — pick one to fill the description.";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _adoStatus.Text = "Could not load work items: " + ex.Message;
         }
@@ -228,7 +228,7 @@ public sealed class NewTimerWindow : StandaloneDialog
         CloseWith(true);
     }
 
-    private async System.Threading.Tasks.Task PollClipboardAsync()
+    private async Task PollClipboardAsync()
     {
         var clip = await SafeClipboardTextAsync();
         if (clip.Length == 0 || clip == _lastClipboard) return;
@@ -255,7 +255,7 @@ public sealed class NewTimerWindow : StandaloneDialog
         if ((_billable.IsChecked == true) != want) _billable.IsChecked = want;
     }
 
-    private async System.Threading.Tasks.Task<string> SafeClipboardTextAsync()
+    private async Task<string> SafeClipboardTextAsync()
     {
         try
         {

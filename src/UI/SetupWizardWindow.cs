@@ -53,7 +53,7 @@ public sealed class SetupWizardWindow : StandaloneDialog
             Watermark = "Paste your API key here",
         };
         _validate = new Button { Content = "Validate", MinWidth = 96 };
-        _status = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        _status = new TextBlock { TextWrapping = TextWrapping.Wrap };
 
         _workspace = new ComboBox { IsEnabled = false, MinWidth = 220 };
         _project = new ComboBox { IsEnabled = false, MinWidth = 220 };
@@ -283,7 +283,7 @@ public sealed class SetupWizardWindow : StandaloneDialog
         {
             Text = label,
             VerticalAlignment = VerticalAlignment.Center,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 0, 8, 0)
         };
         Grid.SetColumn(text, 0);

@@ -38,9 +38,8 @@ public static class TeamsClipboard
     // fragment.
     private static string BuildCfHtml(string fragment)
     {
-        var utf8 = Encoding.UTF8;
         const string header = "Version:0.9\r\nStartHTML:{0:0000000000}\r\nEndHTML:{1:0000000000}\r\nStartFragment:{2:0000000000}\r\nEndFragment:{3:0000000000}\r\n";
-        var startHtml = utf8.GetByteCount(string.Format(header, 0, 0, 0, 0));
+        var startHtml = Encoding.UTF8.GetByteCount(string.Format(header, 0, 0, 0, 0));
         var startFragment = startHtml + Encoding.UTF8.GetByteCount("<html><body><!--StartFragment-->");
         var endFragment = startFragment + Encoding.UTF8.GetByteCount(fragment);
         var endHtml = endFragment + Encoding.UTF8.GetByteCount("<!--EndFragment--></body></html>");
